@@ -114,9 +114,9 @@ public static class DinoTamingAdvisor
         // When the species method contains the knockout marker, the next step depends on whether
         // the creature is already down. If it is, the advice is to stop damaging it and feed it.
         // If not, the advice is to set up a trap and build up torpor.
-        if (sleeping && result.Method.Contains("击晕      ", StringComparison.OrdinalIgnoreCase))
+        if (sleeping && result.Method.Contains("击晕", StringComparison.OrdinalIgnoreCase))
             next = "它已经倒下了。停止造成伤害，放入首选食物，并在驯养过程中留意昏迷值/食物。                                                                        ";
-        else if (!sleeping && result.Method.Contains("击晕      ", StringComparison.OrdinalIgnoreCase))
+        else if (!sleeping && result.Method.Contains("击晕", StringComparison.OrdinalIgnoreCase))
             next = "请先准备陷阱或安全射击位，然后累积昏迷值；它倒地后不要再继续造成伤害。                                                                              ";
         return new TamingAdvice { Method = result.Method, PreferredFood = result.PreferredFood, Prep = result.Prep, NextStep = next };
     }

@@ -233,4 +233,57 @@ public sealed partial class MainForm
         // The tracker category is passed straight to the existing resource finder.
         await TrackNearestResourceAsync(req.TrackerCategory);
     }
+
+    /// <summary>
+    /// The crafting goals, early to late. Each tracked material names a category that
+    /// ArkMemory.ScanResources gives, spelled the same, so the resource finder can look for it.
+    /// </summary>
+    private static List<ProgressionGoalDefinition> GetProgressionGoals()
+    {
+        static ProgressionRequirement Need(string resource, int quantity, string category, string note)
+            => new() { Resource = resource, Quantity = quantity, TrackerCategory = category, Note = note };
+        return new List<ProgressionGoalDefinition>
+        {
+            new() { Name = "石制建筑", UnlockLevel = 10, EngramPoints = 12, Prerequisites = "茅草与木制建筑", Why = "石墙能挡住大多数早期野生生物。",
+                Requirements = { Need("石头", 500, "石头", "地基、墙和门框"), Need("木材", 300, "", "砍树"), Need("纤维", 200, "", "采集植物") } },
+            new() { Name = "冶炼炉", UnlockLevel = 16, EngramPoints = 9, Prerequisites = "石制建筑", Why = "把金属矿炼成金属锭，打开金属时代。",
+                Requirements = { Need("石头", 40, "石头", "炉体"), Need("金属", 50, "金属   ", "先炼出第一批锭"), Need("燧石", 30, "", "敲石头") } },
+            new() { Name = "金属工具", UnlockLevel = 25, EngramPoints = 10, Prerequisites = "冶炼炉", Why = "金属镐和斧大幅提高采集效率。",
+                Requirements = { Need("金属", 300, "金属   ", "富金属也可以"), Need("木材", 40, "", "工具柄"), Need("皮革", 40, "", "剥皮") } },
+            new() { Name = "制造台", UnlockLevel = 50, EngramPoints = 24, Prerequisites = "金属工具", Why = "中期装备、枪械和高级建筑都从这里做。",
+                Requirements = { Need("金属", 1500, "富金属       ", "富金属节点产量更高"), Need("水晶", 200, "水晶", "山顶附近"), Need("黑曜石", 100, "黑曜石", "火山附近"), Need("石油", 80, "石油", "海边或雪地") } },
+            new() { Name = "复制器", UnlockLevel = 85, EngramPoints = 50, Prerequisites = "制造台", Why = "终局装备与泰克前的大型制作。",
+                Requirements = { Need("金属", 5000, "金属   ", "准备大量金属锭"), Need("水晶", 600, "水晶", ""), Need("黑曜石", 3200, "黑曜石", ""),
+                    Need("硅珍珠", 1200, "硅珍珠", "浅海海底"), Need("石油", 400, "石油", ""), Need("元素", 10, "", "Boss 掉落") } }
+        };
+    }
+
+    /// <summary>Levels worth reaching, up to the last one, past which the late-game rows show.</summary>
+    private static List<ProgressionMilestone> GetProgressionMilestones() => new()
+    {
+        new() { Level = 10, Name = "石制建筑", Why = "安全的第一个基地。" },
+        new() { Level = 16, Name = "冶炼炉", Why = "开始炼金属锭。" },
+        new() { Level = 25, Name = "金属工具", Why = "采集效率翻倍。" },
+        new() { Level = 40, Name = "饲料与驯养", Why = "更快、更高效地驯养大型恐龙。" },
+        new() { Level = 50, Name = "制造台", Why = "中期装备与枪械。" },
+        new() { Level = 65, Name = "电力与化工", Why = "发电机、化工台和高级弹药。" },
+        new() { Level = 85, Name = "复制器", Why = "终局制作。" },
+        new() { Level = 100, Name = "终局印痕", Why = "最后一批靠等级解锁的印痕。" }
+    };
+
+    /// <summary>The next goal that the level has not unlocked yet, or the last goal past them all.</summary>
+    private static string RecommendedProgressionGoalName(int level)
+    {
+        var goals = GetProgressionGoals();
+        return (goals.FirstOrDefault(x => x.UnlockLevel > level) ?? goals[goals.Count - 1]).Name;
+    }
+
+    private static string ProgressionStageForLevel(int level) => level switch
+    {
+        < 15 => "原始阶段",
+        < 30 => "早期 (石器)",
+        < 60 => "中期 (金属)",
+        < 85 => "后期 (电力/化工)",
+        _ => "终局 (Boss 与泰克)"
+    };
 }

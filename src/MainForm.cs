@@ -506,4 +506,220 @@ public sealed partial class MainForm : Form
         RefreshResourceMemoryView();
         _status.Text = $"ARK: 已清除     {removed} 个超过 14 天未出现的已记忆资源位置                                  ";
     }
+
+    private static string BreedingDataFilePath => DataFilePath("breeding-data.json");
+
+    private bool _refreshingBreedingSources;
+
+    /// <summary>
+    /// Loads saved pairs and groups quietly, as LoadResourceMemory does: a missing or unreadable
+    /// file leaves them empty.
+    /// </summary>
+    private void LoadBreedingData()
+    {
+        try
+        {
+            _breedingData = File.Exists(BreedingDataFilePath)
+                ? JsonSerializer.Deserialize<BreedingDataFile>(File.ReadAllText(BreedingDataFilePath)) ?? new BreedingDataFile()
+                : new BreedingDataFile();
+        }
+        catch
+        {
+            _breedingData = new BreedingDataFile();
+        }
+        RefreshBreedingUiSources();
+    }
+
+    private void SaveBreedingDataQuietly()
+    {
+        try
+        {
+            File.WriteAllText(BreedingDataFilePath, JsonSerializer.Serialize(_breedingData, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch
+        {
+            // Saved pairs are a convenience; a failed write must not interrupt the lab.
+        }
+    }
+
+    /// <summary>
+    /// Refills the group filter, the lab list, the saved pairs and the summary. Refilling the group
+    /// filter raises its own change event, which the flag keeps from starting a second refresh.
+    /// </summary>
+    private void RefreshBreedingUiSources()
+    {
+        if (_refreshingBreedingSources) return;
+        _refreshingBreedingSources = true;
+        try
+        {
+            var group = _breedingGroupFilter.SelectedItem?.ToString() ?? "全部 ";
+            _breedingGroupFilter.Items.Clear();
+            _breedingGroupFilter.Items.Add("全部 ");
+            _breedingGroupFilter.Items.AddRange(_breedingData.Groups.Select(x => (object)x.Name).ToArray());
+            _breedingGroupFilter.SelectedIndex = Math.Max(0, _breedingGroupFilter.Items.IndexOf(group));
+            _breedingLabList.BeginUpdate();
+            try
+            {
+                _breedingLabList.Items.Clear();
+                foreach (var hit in FilterBreedingLabSource())
+                {
+                    var item = new ListViewItem(RosterTameName(hit)) { Tag = hit };
+                    item.SubItems.Add(hit.DisplayName);
+                    item.SubItems.Add(hit.Level > 0 ? hit.Level.ToString() : "-");
+                    item.SubItems.Add(string.IsNullOrWhiteSpace(hit.Gender) ? "-" : hit.Gender);
+                    foreach (var points in new[] { hit.WildHealthPoints, hit.WildStaminaPoints, hit.WildWeightPoints, hit.WildMeleePoints })
+                        item.SubItems.Add(hit.HasGeneticPoints ? points.ToString() : "-");
+                    item.SubItems.Add(hit.DinoId ?? "-");
+                    _breedingLabList.Items.Add(item);
+                }
+            }
+            finally { _breedingLabList.EndUpdate(); }
+            RefreshSavedBreedingPairs();
+            UpdateBreedingLabSummary();
+        }
+        finally { _refreshingBreedingSources = false; }
+    }
+
+    /// <summary>
+    /// The loaded roster narrowed by the lab's species text and by one saved group's DinoIDs.
+    /// </summary>
+    private IEnumerable<SearchHit> FilterBreedingLabSource()
+    {
+        var species = _breedingSpeciesFilter.Text.Trim();
+        var groupName = _breedingGroupFilter.SelectedItem?.ToString() ?? "全部 ";
+        IEnumerable<SearchHit> source = _loadedTameRoster;
+        if (!string.IsNullOrWhiteSpace(species))
+            source = source.Where(x => x.DisplayName.Contains(species, StringComparison.OrdinalIgnoreCase)
+                || x.ClassName.Contains(species, StringComparison.OrdinalIgnoreCase) || x.Nickname.Contains(species, StringComparison.OrdinalIgnoreCase));
+        var group = _breedingData.Groups.FirstOrDefault(x => x.Name.Equals(groupName, StringComparison.OrdinalIgnoreCase));
+        if (!groupName.Equals("全部 ", StringComparison.OrdinalIgnoreCase) && group is not null)
+            source = source.Where(x => x.DinoId is not null && group.DinoIds.Contains(x.DinoId, StringComparer.OrdinalIgnoreCase));
+        return source;
+    }
+
+    /// <summary>
+    /// Marks every tame that a saved pair or group names by DinoID as a favourite and lists those
+    /// names in its notes, so the roster's favourite filter and star show them.
+    /// </summary>
+    private List<SearchHit> ApplyBreedingMetadata(List<SearchHit> hits)
+    {
+        foreach (var hit in hits.Where(x => !string.IsNullOrWhiteSpace(x.DinoId)))
+        {
+            var names = _breedingData.Pairs.Where(x => hit.DinoId!.Equals(x.ParentAId, StringComparison.OrdinalIgnoreCase) || hit.DinoId.Equals(x.ParentBId, StringComparison.OrdinalIgnoreCase))
+                .Select(x => x.Name)
+                .Concat(_breedingData.Groups.Where(x => x.DinoIds.Contains(hit.DinoId!, StringComparer.OrdinalIgnoreCase)).Select(x => x.Name))
+                .ToList();
+            if (names.Count == 0) continue;
+            hit.Favorite = true;
+            hit.Notes = string.Join(" • ", new[] { hit.Notes }.Concat(names).Where(x => !string.IsNullOrWhiteSpace(x)));
+        }
+        return hits;
+    }
+
+    private void SetBreedingParent(bool parentA)
+    {
+        if (_breedingLabList.SelectedItems.Count == 0 || _breedingLabList.SelectedItems[0].Tag is not SearchHit hit) return;
+        if (parentA) _breedingParentA = hit;
+        else _breedingParentB = hit;
+        UpdateBreedingLabSummary();
+    }
+
+    private static string ResourceMemoryFilePath => DataFilePath("resource-memory.json");
+
+    /// <summary>The attached world's name; empty when not attached, so that every map shows.</summary>
+    private string CurrentResourceMapName() => _ark?.Ready == true ? _ark.CurrentWorldName : "";
+
+    private int _activeResourceRouteStop;
+    private SearchHit? _resourceRouteTarget;
+
+    /// <summary>
+    /// Attaches if needed, merges a fresh scan into the memory and tracks the nearest spot of the
+    /// category that the scan saw just now.
+    /// </summary>
+    private async Task TrackNearestResourceAsync(string category)
+    {
+        if (_ark is null || !_ark.Ready)
+        {
+            await AttachAsync();
+            if (_ark is null || !_ark.Ready) return;
+        }
+        var hits = await Task.Run(() => _ark.ScanResources());
+        UpdateResourceMemoryFromScan(hits);
+        var havePlayer = TryGetPlayerPosition(out var me);
+        var entry = CurrentMapResourceMemory().Where(x => IsResourceLiveNow(x) && ResourceMemoryCategoryMatches(x, category))
+            .OrderBy(x => havePlayer ? me.Distance3D(x.Position) : 0).FirstOrDefault();
+        if (entry is null) _status.Text = $"ARK: 附近没有检测到 {category.Trim()}";
+        else TrackRememberedResource(entry);
+    }
+
+    private void RefreshResourceRouteCombo()
+    {
+        var map = CurrentResourceMapName();
+        _resourceRouteCombo.Items.Clear();
+        _resourceRouteCombo.Items.AddRange(_resourceRoutes.Where(x => string.IsNullOrWhiteSpace(map) || x.MapName.Equals(map, StringComparison.OrdinalIgnoreCase))
+            .Select(x => (object)x.Name).ToArray());
+        if (_resourceRouteCombo.Items.Count > 0) _resourceRouteCombo.SelectedIndex = 0;
+    }
+
+    private void SaveSelectedResourceRoute()
+    {
+        var name = _resourceRouteName.Text.Trim();
+        var entries = _resourceMemoryList.SelectedItems.Cast<ListViewItem>().Select(x => x.Tag).OfType<ResourceMemoryEntry>().ToList();
+        if (string.IsNullOrWhiteSpace(name) || entries.Count == 0)
+        {
+            MessageBox.Show("请输入路线名称，并选择一个或多个已记忆资源。", "资源路线");
+            return;
+        }
+        _resourceRoutes.RemoveAll(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        _resourceRoutes.Add(new ResourceRoute { Name = name, MapName = entries[0].MapName, EntryIds = entries.Select(x => x.Id).ToList() });
+        SaveResourceMemoryQuietly(force: true);
+        RefreshResourceRouteCombo();
+        _resourceRouteCombo.SelectedItem = name;
+        _status.Text = $"ARK: 已保存路线 {name} ({entries.Count} 站)";
+    }
+
+    private void StartSelectedResourceRoute()
+    {
+        var route = _resourceRoutes.FirstOrDefault(x => x.Name.Equals(_resourceRouteCombo.SelectedItem?.ToString(), StringComparison.OrdinalIgnoreCase));
+        if (route is null) return;
+        _activeResourceRoute = route;
+        _activeResourceRouteStop = 0;
+        TrackResourceRouteStop();
+    }
+
+    /// <summary>Tracks the active route's current stop, skipping stops whose spot was forgotten.</summary>
+    private void TrackResourceRouteStop()
+    {
+        var route = _activeResourceRoute!;
+        while (_activeResourceRouteStop < route.EntryIds.Count && _resourceMemory.All(x => x.Id != route.EntryIds[_activeResourceRouteStop]))
+            _activeResourceRouteStop++;
+        if (_activeResourceRouteStop >= route.EntryIds.Count)
+        {
+            StopResourceRoute($"路线 {route.Name} 已完成。");
+            return;
+        }
+        // Cleared first: tracking the new stop checks the route again, and must not see the old one.
+        _resourceRouteTarget = null;
+        TrackRememberedResource(_resourceMemory.First(x => x.Id == route.EntryIds[_activeResourceRouteStop]));
+        _resourceRouteTarget = _tracked;
+        _status.Text = $"ARK: 路线 {route.Name} • 第 {_activeResourceRouteStop + 1}/{route.EntryIds.Count} 站";
+    }
+
+    /// <summary>Moves on once the player is within 5 m of the current stop.</summary>
+    private void AdvanceResourceRouteIfNeeded()
+    {
+        if (_activeResourceRoute is null || _resourceRouteTarget is null || !TryGetPlayerPosition(out var me)) return;
+        if (me.Distance3D(_resourceRouteTarget.Position) / 100.0 > 5.0) return;
+        _activeResourceRouteStop++;
+        TrackResourceRouteStop();
+    }
+
+    private void StopResourceRoute(string message)
+    {
+        if (_activeResourceRoute is null) return;
+        _activeResourceRoute = null;
+        if (_tracked is not null && _tracked == _resourceRouteTarget) StopTracking();
+        _resourceRouteTarget = null;
+        _status.Text = "ARK: " + message;
+    }
 }
