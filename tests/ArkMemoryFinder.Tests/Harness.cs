@@ -107,9 +107,14 @@ internal sealed class App : IDisposable
     public List<string> Rows(string list) => Get<ListView>(list).Items.Cast<ListViewItem>()
         .Select(x => string.Join("|", x.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToList();
 
+    /// <summary>Shows the list's tab, as a user would, then selects the rows.</summary>
     public void Select(string list, params int[] rows)
     {
         var view = Get<ListView>(list);
+        Control page = view;
+        while (page is not TabPage) page = page.Parent;
+        Get<TabControl>("_tabs").SelectedTab = (TabPage)page;
+        Pump(50);
         foreach (ListViewItem item in view.Items) item.Selected = rows.Contains(item.Index);
         Pump(50);
     }
