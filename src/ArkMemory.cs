@@ -58,11 +58,12 @@ public sealed class ArkMemory : IDisposable
     };
 
     /// <summary>The categories that ScanResources gives, in the order the resource tab lists them.</summary>
-    public static IEnumerable<string> ResourceCategories => ResourceClasses.Select(x => x.Category).Distinct();
+    public static IEnumerable<string> ResourceCategories => ResourceClasses.Select(x => x.Category);
 
     private readonly IntPtr _handle;
     private readonly int _moduleSize;
-    private readonly Dictionary<int, string> _nameCache = new();
+    /// <summary>Shared by a worker's scan and the UI timer's reads, so it must take both at once.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> _nameCache = new();
     private ulong _worldGlobal;
     private ulong _names;
 

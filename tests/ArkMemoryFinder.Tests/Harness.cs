@@ -32,11 +32,12 @@ internal sealed class Game : IDisposable
         Thread.Sleep(300);
     }
 
-    /// <summary>Replaces the world whole, then gives the stand-in time to read it again.</summary>
+    /// <summary>Replaces the world whole by a rename, then gives the stand-in time to read it again.</summary>
     public void Write(params string[] lines)
     {
         File.WriteAllLines(_file + ".tmp", lines);
-        File.Copy(_file + ".tmp", _file, true);
+        File.Delete(_file);
+        File.Move(_file + ".tmp", _file);
         Thread.Sleep(250);
     }
 
@@ -45,7 +46,6 @@ internal sealed class Game : IDisposable
         _process.Kill();
         _process.WaitForExit();
         File.Delete(_file);
-        File.Delete(_file + ".tmp");
     }
 }
 
