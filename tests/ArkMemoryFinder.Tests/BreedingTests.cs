@@ -15,9 +15,9 @@ public class BreedingTests
         "dino id=e class=Rex_Character_BP_C pos=500,0,0 team=1000000 level=90 female=1 name=NoId"
     };
 
-    private static App Lab(Game game, bool freshData)
+    private static App Lab(Game game, bool restart = false)
     {
-        var app = new App(freshData);
+        var app = new App(restart);
         app.Call("RefreshTameRosterAsync");
         Assert.Equal(new[] { "Adam", "Eve", "Pup", "Anky", "NoId" }, app.Rows("_breedingLabList").Select(x => x.Split('|')[0]));
         return app;
@@ -35,13 +35,13 @@ public class BreedingTests
     public void BlankNamedPairGetsTheDefaultNameAndLoadsBackAfterARestart()
     {
         using var game = new Game(World);
-        using (var app = Lab(game, freshData: true))
+        using (var app = Lab(game))
         {
             Parents(app, 0, 1);
             app.Call("SaveCurrentBreedingPair");
             Assert.Equal("Rex 配对   1|Rex|Adam + Eve", Assert.Single(app.Rows("_savedBreedingPairs")));
         }
-        using var restarted = Lab(game, freshData: false);
+        using var restarted = Lab(game, restart: true);
         Assert.DoesNotContain("亲本:", restarted.Text("_breedingLabSummary"));
         restarted.Select("_savedBreedingPairs", 0);
         restarted.Call("LoadSelectedSavedBreedingPair");
@@ -53,7 +53,7 @@ public class BreedingTests
     public void PairsOfTwoSpeciesOrWithoutDinoIdsAreRefused()
     {
         using var game = new Game(World);
-        using var app = Lab(game, freshData: true);
+        using var app = Lab(game);
         Parents(app, 0, 3);
         app.Call("SaveCurrentBreedingPair");
         Parents(app, 0, 4);
@@ -66,7 +66,7 @@ public class BreedingTests
     public void GroupFiltersTheLabAndMarksItsMembersAsFavourites()
     {
         using var game = new Game(World);
-        using var app = Lab(game, freshData: true);
+        using var app = Lab(game);
         app.Select("_breedingLabList", 0, 1);
         app.Get<TextBox>("_breedingGroupName").Text = "Line";
         app.Call("SaveSelectedBreedingGroup");
@@ -81,7 +81,7 @@ public class BreedingTests
     public void SummaryNamesTheBestWildPointsAndTracesABaby()
     {
         using var game = new Game(World);
-        using var app = Lab(game, freshData: true);
+        using var app = Lab(game);
         Parents(app, 0, 1);
         app.Select("_breedingLabList", 2);
         var summary = app.Text("_breedingLabSummary");

@@ -51,7 +51,7 @@ internal sealed class Game : IDisposable
 
 /// <summary>
 /// MainForm as Program runs it, driven through its own private actions; message boxes that an
-/// action shows are recorded and closed.
+/// action shows are recorded and closed. It starts without saved data unless it is a restart.
 /// </summary>
 internal sealed class App : IDisposable
 {
@@ -59,9 +59,9 @@ internal sealed class App : IDisposable
     public readonly List<string> Dialogs = new();
     private readonly System.Windows.Forms.Timer _closer = new() { Interval = 50 };
 
-    public App(bool freshData = false)
+    public App(bool restart = false)
     {
-        if (freshData)
+        if (!restart)
             foreach (var name in new[] { "resource-memory.json", "breeding-data.json", "waypoints.json" })
                 File.Delete(Path.Combine(Harness.Folder, name));
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());

@@ -39,7 +39,7 @@ public class ProgressionTests
     public void RequirementCategoryReachesTheResourceFinder()
     {
         using var game = new Game("map TheIsland", Game.Player, "res id=m class=Metal_Node_C pos=0,4000,0", "res id=s class=Stone_Node_C pos=100,0,0");
-        using var app = new App(freshData: true);
+        using var app = new App();
         app.Get<ComboBox>("_progressionGoal").SelectedItem = "冶炼炉";
         app.Select("_progressionRequirements", 2);
         app.Call("TrackSelectedProgressionResourceAsync");

@@ -17,7 +17,7 @@ public class ResourceTests
     public void ScanRemembersNodesPerMapInTheFileThatARestartLoads()
     {
         using var game = new Game(World("TheIsland", Nodes));
-        using (var app = new App(freshData: true))
+        using (var app = new App())
         {
             app.Call("AttachAsync");
             app.Call("TimerTick");
@@ -27,7 +27,7 @@ public class ResourceTests
             app.Call("TrackNearestResourceAsync", "全部 ");
             Assert.Equal("黑曜石|当前已检测       |1 m|东 090°", string.Join("|", Assert.Single(app.Rows("_resourceMemoryList")).Split('|').Take(4)));
         }
-        using var restarted = new App();
+        using var restarted = new App(restart: true);
         Assert.Equal(5, restarted.Rows("_resourceMemoryList").Count);
         Assert.StartsWith("已保存地图      • 5 已知", restarted.Text("_resourceMemorySummary"));
     }
@@ -36,7 +36,7 @@ public class ResourceTests
     public void NodeGoneWhileThePlayerStandsNearIsRecentlyMissing()
     {
         using var game = new Game(World("TheIsland", Nodes));
-        using var app = new App(freshData: true);
+        using var app = new App();
         app.Call("TrackNearestResourceAsync", "全部 ");
         game.Write(World("TheIsland", Nodes.Skip(1).ToArray()));
         app.Pump(4200);
@@ -49,7 +49,7 @@ public class ResourceTests
     public void FinderTracksTheNearestNodeAndTakesRichMetalForMetal()
     {
         using var game = new Game(World("TheIsland", Nodes));
-        using var app = new App(freshData: true);
+        using var app = new App();
         app.Call("TrackNearestResourceAsync", "金属   ");
         Assert.Equal("追踪: 富金属        • 20 米 • 东 090°", app.Text("_trackLabel"));
         app.Call("TrackNearestResourceAsync", "水晶");
@@ -62,7 +62,7 @@ public class ResourceTests
     public void RouteAdvancesAtEachStopEndsAfterTheLastAndStopsOnAnotherMap()
     {
         using var game = new Game(World("TheIsland", Nodes));
-        using var app = new App(freshData: true);
+        using var app = new App();
         app.Call("TrackNearestResourceAsync", "全部 ");
         app.Select("_resourceMemoryList", 1, 2);
         app.Get<TextBox>("_resourceRouteName").Text = "Loop";

@@ -50,7 +50,7 @@ public class TrackingTests
     public void WaypointListsItsDistanceAfterThePlayerMovesAndSurvivesARestart()
     {
         using var game = new Game("map TheIsland", Game.Player);
-        using (var app = new App(freshData: true))
+        using (var app = new App())
         {
             app.Call("AttachAsync");
             app.Call("SaveCurrentWaypoint");
@@ -61,7 +61,7 @@ public class TrackingTests
             app.Call("TimerTick");
             Assert.Equal("家|200 m|南 180°|", Assert.Single(app.Rows("_waypointList")));
         }
-        using var restarted = new App();
+        using var restarted = new App(restart: true);
         Assert.Equal("家|-|-|", Assert.Single(restarted.Rows("_waypointList")));
     }
 
