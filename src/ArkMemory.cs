@@ -168,7 +168,7 @@ public sealed class ArkMemory : IDisposable
     public bool TryGetLocalPlayer(out ulong controller, out Vec3 location)
     {
         location = default;
-        return TryGetPawn(out controller, out var pawn) & TryReadLocation(pawn, out location);
+        return TryGetPawn(out controller, out var pawn) && TryReadLocation(pawn, out location);
     }
 
     private bool TryGetPawn(out ulong controller, out ulong pawn)

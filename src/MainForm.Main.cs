@@ -93,22 +93,18 @@ public sealed partial class MainForm
 
         _attach.Click += async (_, _) => await AttachAsync();
         _search.Click += async (_, _) => await SearchAsync();
-        _searchText.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) await SearchAsync(); };
         _findTames.Click += async (_, _) => await FindTamesAsync();
         _refreshTameRoster.Click += async (_, _) => await RefreshTameRosterAsync();
         _rosterSpeciesFilter.TextChanged += (_, _) => PopulateTameRoster(ApplyRosterFilters(_loadedTameRoster));
         _rosterSexFilter.SelectedIndexChanged += (_, _) => PopulateTameRoster(ApplyRosterFilters(_loadedTameRoster));
         _rosterConditionFilter.SelectedIndexChanged += (_, _) => PopulateTameRoster(ApplyRosterFilters(_loadedTameRoster));
-        _results.DoubleClick += (_, _) => TrackSelectedResult();
         _results.SelectedIndexChanged += (_, _) => ShowTamingAdvice(_results);
         _tameRoster.SelectedIndexChanged += (_, _) => ShowTamingAdvice(_tameRoster);
         _breedingSpeciesFilter.TextChanged += (_, _) => RefreshBreedingUiSources();
         _breedingGroupFilter.SelectedIndexChanged += (_, _) => RefreshBreedingUiSources();
         _breedingLabList.SelectedIndexChanged += (_, _) => UpdateBreedingLabSummary();
-        _savedBreedingPairs.DoubleClick += (_, _) => LoadSelectedSavedBreedingPair();
         _resourceMemoryCategory.SelectedIndexChanged += (_, _) => RefreshResourceMemoryView();
         _progressionGoal.SelectedIndexChanged += (_, _) => UpdateProgressionGoalUi();
-        _historyList.DoubleClick += (_, _) => TrackSelectedHistory();
         _deathMarkerButton.Click += (_, _) => TrackNewestDeathMarker();
         _timer.Tick += (_, _) => TimerTick();
 
