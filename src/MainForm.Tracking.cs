@@ -98,22 +98,27 @@ public sealed partial class MainForm
         }
     }
 
-    /// <summary>Redraws the pinned targets with live distance, and the history list.</summary>
+    /// <summary>
+    /// Redraws the pinned targets with live distance, and the history list; the timer calls it each
+    /// second, so the selected rows are kept for the buttons that read them.
+    /// </summary>
     private void RefreshTrackingLists()
     {
         var havePlayer = TryGetPlayerPosition(out var me);
+        var selectedPin = _pinnedList.SelectedItems.Count == 0 ? null : _pinnedList.SelectedItems[0].Tag;
+        var selectedHistory = _historyList.SelectedItems.Count == 0 ? null : _historyList.SelectedItems[0].Tag;
         _pinnedList.Items.Clear();
         foreach (var pin in _pinnedTargets)
         {
             var live = havePlayer && RefreshTarget(pin, me);
-            var item = new ListViewItem(TargetName(pin)) { Tag = pin };
+            var item = new ListViewItem(TargetName(pin)) { Tag = pin, Selected = pin == selectedPin };
             item.SubItems.Add(live ? $"{pin.DistanceMeters:0} m" : "-");
             item.SubItems.Add(live ? pin.Direction : havePlayer ? "不在世界中" : "-");
             _pinnedList.Items.Add(item);
         }
         _historyList.Items.Clear();
         foreach (var hit in _targetHistory)
-            _historyList.Items.Add(new ListViewItem(new[] { TargetName(hit), hit.ClassName }) { Tag = hit });
+            _historyList.Items.Add(new ListViewItem(new[] { TargetName(hit), hit.ClassName }) { Tag = hit, Selected = hit == selectedHistory });
     }
 
     private void TrackSelectedResult()

@@ -403,6 +403,8 @@ public sealed partial class MainForm : Form
             .Where(x => ResourceMemoryCategoryMatches(x, filter))
             .OrderByDescending(x => IsResourceLiveNow(x)).ThenBy(x => havePlayer ? me.Distance3D(x.Position) : 0)
             .ToList();
+        // The resource scan redraws this list every five seconds; the selected entries stay selected.
+        var selected = _resourceMemoryList.SelectedItems.Cast<ListViewItem>().Select(x => x.Tag).ToList();
         _resourceMemoryList.BeginUpdate();
         try
         {
@@ -422,6 +424,7 @@ public sealed partial class MainForm : Form
                 item.SubItems.Add($"{entry.Y:0}");
                 item.SubItems.Add($"{entry.Z:0}");
                 item.Tag = entry;
+                item.Selected = selected.Contains(entry);
                 _resourceMemoryList.Items.Add(item);
             }
         }

@@ -65,6 +65,7 @@ public class ResourceTests
         using var app = new App();
         app.Call("TrackNearestResourceAsync", "全部 ");
         app.Select("_resourceMemoryList", 1, 2);
+        app.Call("UpdateResourceMemoryFromScan", app.Get<ArkMemory>("_ark").ScanResources());
         app.Get<TextBox>("_resourceRouteName").Text = "Loop";
         app.Call("SaveSelectedResourceRoute");
         app.Call("StartSelectedResourceRoute");

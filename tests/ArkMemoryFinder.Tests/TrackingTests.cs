@@ -44,6 +44,14 @@ public class TrackingTests
         Assert.Contains(app.Dialogs, x => x.Contains("最多只能固定 3 个目标"));
         Assert.Equal(new[] { "R1|10 m|东 090°", "R2|20 m|东 090°", "R3|30 m|东 090°" }, app.Rows("_pinnedList"));
         Assert.Equal(3, app.Rows("_historyList").Count);
+        app.Select("_pinnedList", 1);
+        app.Select("_historyList", 2);
+        app.Call("TimerTick");
+        app.Call("UnpinSelectedTarget");
+        Assert.Equal(new[] { "R1|10 m|东 090°", "R3|30 m|东 090°" }, app.Rows("_pinnedList"));
+        app.Call("TimerTick");
+        app.Call("TrackSelectedHistory");
+        Assert.Equal("追踪: R1 • 10 米 • 东 090°", app.Text("_trackLabel"));
     }
 
     [Fact]
