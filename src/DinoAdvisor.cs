@@ -3,9 +3,9 @@
  * turns a raw creature name into a short label. Evaluate gives a species a verdict, role, danger
  * level and base score, and adds or removes points for the current goal. ScoreForContext then
  * adjusts that score for level and tame state. BuildNextStep runs over the creatures in the area
- * and returns the first message that applies, in priority order. All species checks are
- * case-insensitive substring matches through ContainsAny, so the order of the checks decides which
- * species a name is taken to be.
+ * and returns the first message that applies, in priority order. All species checks but the
+ * whole-word "Ant" are case-insensitive substring matches through ContainsAny, so the order of the
+ * checks decides which species a name is taken to be.
  */
 namespace ArkMemoryFinder;
 
@@ -262,13 +262,14 @@ public static class DinoAdvisor
 
     /// <summary>
     /// Rejects creatures whose name contains any of these fragments, ignoring case. Matching is by
-    /// substring, so short fragments such as "Ant" reject every name that contains them. A null
-    /// name is treated as empty and is accepted.
+    /// substring, but "Ant" must be a whole word of the name, so that a name such as "Gigant" that
+    /// only contains those letters is accepted. A null name is treated as empty and is accepted.
     /// </summary>
     public static bool IsMeaningfulTameTarget(string? displayName)
     {
         var name = displayName ?? "";
-        if (ContainsAny(name, "Salmon", "SabertoothSalmon", "Coel", "Coelacanth", "Piranha", "Trilobite", "Ammonite", "Eurypterid", "Leech", "Lamprey", "Meganeura", "Dragonfly", "Titanomyrma", "Ant", "Cnidaria", "Jellyfish"))
+        if (ContainsAny(name, "Salmon", "SabertoothSalmon", "Coel", "Coelacanth", "Piranha", "Trilobite", "Ammonite", "Eurypterid", "Leech", "Lamprey", "Meganeura", "Dragonfly", "Titanomyrma", "Cnidaria", "Jellyfish")
+            || name.Split(' ', '_').Any(word => word.Equals("Ant", StringComparison.OrdinalIgnoreCase)))
             return false;
         return true;
     }
@@ -277,8 +278,8 @@ public static class DinoAdvisor
     /// </summary>
     public static bool IsLowValueHighLevel(string? displayName) => !IsMeaningfulTameTarget(displayName);
     /// <summary>
-    /// True when any token occurs in the value, ignoring case. This is the only matching rule used
-    /// for species in this class.
+    /// True when any token occurs in the value, ignoring case. This is the matching rule used for
+    /// species in this class, but for the whole-word "Ant".
     /// </summary>
     static bool ContainsAny(string value, params string[] tokens) => tokens.Any(token => value.Contains(token, StringComparison.OrdinalIgnoreCase));
 }

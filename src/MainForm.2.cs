@@ -129,6 +129,7 @@ public sealed partial class MainForm
 
         _results.Items.Clear();
         _search.Enabled = false;
+        _attach.Enabled = false;
         _status.Text = "ARK: 正在已加载对象中搜索 \"                  " + query + "\"...";
 
         try
@@ -159,6 +160,7 @@ public sealed partial class MainForm
         finally
         {
             _search.Enabled = true;
+            _attach.Enabled = true;
         }
     }
 
@@ -243,6 +245,7 @@ public sealed partial class MainForm
         }
 
         _findTames.Enabled = false;
+        _attach.Enabled = false;
         _status.Text = "ARK: 正在已加载对象中搜索你的恐龙...                        ";
 
         try
@@ -271,6 +274,7 @@ public sealed partial class MainForm
         finally
         {
             _findTames.Enabled = true;
+            _attach.Enabled = true;
         }
     }
 
@@ -314,6 +318,9 @@ public sealed partial class MainForm
             .ThenByDescending(x => x.Level);
     }
 
+    /// <summary>One bold font for every row needing attention, made once, not one per row per refresh.</summary>
+    private System.Drawing.Font? _rosterAttentionFont;
+
     private void PopulateTameRoster(IEnumerable<SearchHit> source)
     {
         _tameRoster.BeginUpdate();
@@ -348,7 +355,7 @@ public sealed partial class MainForm
                 // Rows needing attention are drawn in bold so they stand out alongside the
                 // attention-first sort order.
                 if (hit.NeedsAttention)
-                    item.Font = new System.Drawing.Font(_tameRoster.Font, System.Drawing.FontStyle.Bold);
+                    item.Font = _rosterAttentionFont ??= new System.Drawing.Font(_tameRoster.Font, System.Drawing.FontStyle.Bold);
                 _tameRoster.Items.Add(item);
             }
         }
@@ -371,6 +378,7 @@ public sealed partial class MainForm
         }
 
         _refreshTameRoster.Enabled = false;
+        _attach.Enabled = false;
         _status.Text = "ARK: 正在刷新已加载驯养名单与状态数据...                                ";
         try
         {
@@ -389,6 +397,7 @@ public sealed partial class MainForm
         finally
         {
             _refreshTameRoster.Enabled = true;
+            _attach.Enabled = true;
         }
     }
 

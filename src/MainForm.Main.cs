@@ -19,6 +19,7 @@ public sealed partial class MainForm
     private readonly List<ResourceRoute> _resourceRoutes = new();
     private DateTime _lastResourceMemorySave = DateTime.MinValue;
     private DateTime _lastResourceMemoryScanUtc = DateTime.MinValue;
+    private readonly HashSet<string> _unreadableDataFiles = new();
     private ResourceRoute? _activeResourceRoute;
     private PlayerProgressionSnapshot? _lastProgressionSnapshot;
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
@@ -246,4 +247,14 @@ public sealed partial class MainForm
 
     /// <summary>The saved-data files live next to the program, like the diagnostics file.</summary>
     private static string DataFilePath(string name) => Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location)!, name);
+
+    /// <summary>
+    /// Marks a saved-data file that exists but failed to load, and says so. Its save then leaves it
+    /// alone, so what it holds is not erased by what this session knows.
+    /// </summary>
+    private void KeepUnreadableDataFile(string path)
+    {
+        _unreadableDataFiles.Add(path);
+        _status.Text = $"ARK: 无法读取 {Path.GetFileName(path)}，本次运行不会覆盖它";
+    }
 }

@@ -215,12 +215,14 @@ public sealed partial class MainForm
         }
         catch
         {
+            KeepUnreadableDataFile(WaypointFilePath);
         }
         RefreshWaypointDistances();
     }
 
     private void SaveWaypointsQuietly()
     {
+        if (_unreadableDataFiles.Contains(WaypointFilePath)) return;
         try
         {
             File.WriteAllText(WaypointFilePath, JsonSerializer.Serialize(_waypoints, new JsonSerializerOptions { WriteIndented = true }));

@@ -230,7 +230,7 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Replaces the in-memory resources and routes with the file's contents; if the file is missing
-    /// or unreadable, memory stays empty.
+    /// or unreadable, memory stays empty, and an unreadable file is kept from being overwritten.
     /// </summary>
     private void LoadResourceMemory()
     {
@@ -256,6 +256,7 @@ public sealed partial class MainForm : Form
         }
         catch
         {
+            KeepUnreadableDataFile(ResourceMemoryFilePath);
         }
         // The views are refreshed even after a failed load so they never show stale rows.
         RefreshResourceMemoryView();
@@ -269,6 +270,7 @@ public sealed partial class MainForm : Form
     private void SaveResourceMemoryQuietly(bool force = false)
     {
         if (!force && (DateTime.UtcNow - _lastResourceMemorySave).TotalSeconds < 10.0) return;
+        if (_unreadableDataFiles.Contains(ResourceMemoryFilePath)) return;
         try
         {
             var directory = Path.GetDirectoryName(ResourceMemoryFilePath);
@@ -516,7 +518,7 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Loads saved pairs and groups quietly, as LoadResourceMemory does: a missing or unreadable
-    /// file leaves them empty.
+    /// file leaves them empty, and an unreadable file is kept from being overwritten.
     /// </summary>
     private void LoadBreedingData()
     {
@@ -529,12 +531,14 @@ public sealed partial class MainForm : Form
         catch
         {
             _breedingData = new BreedingDataFile();
+            KeepUnreadableDataFile(BreedingDataFilePath);
         }
         RefreshBreedingUiSources();
     }
 
     private void SaveBreedingDataQuietly()
     {
+        if (_unreadableDataFiles.Contains(BreedingDataFilePath)) return;
         try
         {
             File.WriteAllText(BreedingDataFilePath, JsonSerializer.Serialize(_breedingData, new JsonSerializerOptions { WriteIndented = true }));

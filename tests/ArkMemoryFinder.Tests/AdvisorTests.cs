@@ -41,6 +41,8 @@ public class AdvisorTests
         Assert.Equal(110, Score("Rex", "繁殖      ", 110));
         Assert.Equal(96, Score("Rex", "繁殖      ", 99));
         Assert.Equal(5, Score("SabertoothSalmon", "常规"));
+        Assert.Equal(5, Score("Ant", "常规"));
+        Assert.Equal(98, Score("Gigant", "常规"));
         Assert.Equal(50, Score("Unknown", "常规"));
     }
 

@@ -41,12 +41,23 @@ public class BreedingTests
             app.Call("SaveCurrentBreedingPair");
             Assert.Equal("Rex 配对   1|Rex|Adam + Eve", Assert.Single(app.Rows("_savedBreedingPairs")));
         }
-        using var restarted = Lab(game, restart: true);
-        Assert.DoesNotContain("亲本:", restarted.Text("_breedingLabSummary"));
-        restarted.Select("_savedBreedingPairs", 0);
-        restarted.Call("LoadSelectedSavedBreedingPair");
-        Assert.Contains("亲本:      Adam × Eve", restarted.Text("_breedingLabSummary"));
-        Assert.Contains("计数:       Adam 0/1 • Eve 0/0", restarted.Text("_breedingLabSummary"));
+        using (var restarted = Lab(game, restart: true))
+        {
+            Assert.DoesNotContain("亲本:", restarted.Text("_breedingLabSummary"));
+            restarted.Select("_savedBreedingPairs", 0);
+            restarted.Call("LoadSelectedSavedBreedingPair");
+            Assert.Contains("亲本:      Adam × Eve", restarted.Text("_breedingLabSummary"));
+            Assert.Contains("计数:       Adam 0/1 • Eve 0/0", restarted.Text("_breedingLabSummary"));
+        }
+        // A file that can't be read is left as it is, not overwritten by the next save.
+        var path = Path.Combine(Harness.Folder, "breeding-data.json");
+        File.WriteAllText(path, "{ broken");
+        using (var app = Lab(game, restart: true))
+        {
+            Parents(app, 0, 1);
+            app.Call("SaveCurrentBreedingPair");
+        }
+        Assert.Equal("{ broken", File.ReadAllText(path));
     }
 
     [Fact]

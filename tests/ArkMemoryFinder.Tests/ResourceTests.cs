@@ -27,9 +27,21 @@ public class ResourceTests
             app.Call("TrackNearestResourceAsync", "全部 ");
             Assert.Equal("黑曜石|当前已检测       |1 m|东 090°", string.Join("|", Assert.Single(app.Rows("_resourceMemoryList")).Split('|').Take(4)));
         }
-        using var restarted = new App(restart: true);
-        Assert.Equal(5, restarted.Rows("_resourceMemoryList").Count);
-        Assert.StartsWith("已保存地图      • 5 已知", restarted.Text("_resourceMemorySummary"));
+        using (var restarted = new App(restart: true))
+        {
+            Assert.Equal(5, restarted.Rows("_resourceMemoryList").Count);
+            Assert.StartsWith("已保存地图      • 5 已知", restarted.Text("_resourceMemorySummary"));
+        }
+        // A file that can't be read is left as it is, not overwritten by the next scan's save.
+        var path = Path.Combine(Harness.Folder, "resource-memory.json");
+        File.WriteAllText(path, "{ broken");
+        using (var app = new App(restart: true))
+        {
+            Assert.Contains("resource-memory.json", app.Status);
+            app.Call("AttachAsync");
+            app.Call("TimerTick");
+        }
+        Assert.Equal("{ broken", File.ReadAllText(path));
     }
 
     [Fact]

@@ -69,8 +69,18 @@ public class TrackingTests
             app.Call("TimerTick");
             Assert.Equal("家|200 m|南 180°|", Assert.Single(app.Rows("_waypointList")));
         }
-        using var restarted = new App(restart: true);
-        Assert.Equal("家|-|-|", Assert.Single(restarted.Rows("_waypointList")));
+        using (var restarted = new App(restart: true))
+            Assert.Equal("家|-|-|", Assert.Single(restarted.Rows("_waypointList")));
+        // A file that can't be read is left as it is, not overwritten by the next save.
+        var path = Path.Combine(Harness.Folder, "waypoints.json");
+        File.WriteAllText(path, "{ broken");
+        using (var app = new App(restart: true))
+        {
+            app.Call("AttachAsync");
+            app.Get<TextBox>("_waypointName").Text = "营地";
+            app.Call("SaveCurrentWaypoint");
+        }
+        Assert.Equal("{ broken", File.ReadAllText(path));
     }
 
     [Fact]
