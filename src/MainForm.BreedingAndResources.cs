@@ -8,12 +8,8 @@
  * _breedingParentA/_breedingParentB, _breedingData, _resourceMemory, _resourceRoutes and
  * _lastResourceMemoryScanUtc.
  */
-using System.IO.Compression;
-using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows.Forms;
-using ArkMemoryFinder.Native;
 
 namespace ArkMemoryFinder;
 

@@ -8,7 +8,6 @@
  * cached in _loadedTameRoster, and both the result filters and the roster filters work on that
  * in-memory list.
  */
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Linq;
