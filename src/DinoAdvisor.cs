@@ -36,9 +36,9 @@ public static class DinoAdvisor
         };
         // The first pair whose fragment occurs anywhere in the name wins, even when a later pair
         // would match more closely.
-        foreach (var pair in names)
-            if (v.Contains(pair.Item1, StringComparison.OrdinalIgnoreCase))
-                return pair.Item2;
+        foreach (var (fragment, label) in names)
+            if (v.Contains(fragment, StringComparison.OrdinalIgnoreCase))
+                return label;
         // Unmatched names are kept whole up to 16 characters; a 20-character name comes back as
         // its first 16 characters.
         return v.Length <= 16 ? v : v[..16];

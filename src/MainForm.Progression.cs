@@ -173,16 +173,16 @@ public sealed partial class MainForm
 
             if (milestones.Count == 0)
             {
-                foreach (var row in new[]
+                foreach (var (when, name, why) in new[]
                 {
                     ("现在 ", "神器 / 洞穴进度                  ", "为 Boss 竞技场收集神器和贡品。                                  "),
                     ("现在 ", "Boss 繁殖      ", "使用繁殖实验室改良生命/近战血统并保留优秀亲本。                                                 "),
                     ("现在 ", "Boss / 泰克准备           ", "击败 Boss 可解锁泰克印痕；进度不再主要由等级限制。                                                ")
                 })
                 {
-                    var item = new ListViewItem(row.Item1);
-                    item.SubItems.Add(row.Item2);
-                    item.SubItems.Add(row.Item3);
+                    var item = new ListViewItem(when);
+                    item.SubItems.Add(name);
+                    item.SubItems.Add(why);
                     _progressionMilestones.Items.Add(item);
                 }
             }

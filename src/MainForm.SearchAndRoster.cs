@@ -79,15 +79,15 @@ public sealed partial class MainForm
             }
 
             // Uses the same tuple pattern: on failure the controller is 0 and the location is the
-            // default Vec3, and only Item1 is checked.
-            var player = await Task.Run(() =>
+            // default Vec3, and only found is checked.
+            var (found, controller, location) = await Task.Run(() =>
             {
                 return _ark.TryGetLocalPlayer(out var controller, out var location)
                     ? (true, controller, location)
                     : (false, 0UL, default(Vec3));
             });
-            if (player.Item1)
-                _playerStatus.Text = $"玩家: 0x    {player.Item2:X} @ {player.Item3}";
+            if (found)
+                _playerStatus.Text = $"玩家: 0x    {controller:X} @ {location}";
             else
                 _playerStatus.Text = "玩家: 尚未找到控制器/角色。请确认你的单人世界已完全加载。                                                            ";
             RefreshWaypointDistances();
