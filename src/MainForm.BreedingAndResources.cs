@@ -558,7 +558,7 @@ public sealed partial class MainForm : Form
             var group = _breedingGroupFilter.SelectedItem?.ToString() ?? "全部 ";
             _breedingGroupFilter.Items.Clear();
             _breedingGroupFilter.Items.Add("全部 ");
-            _breedingGroupFilter.Items.AddRange(_breedingData.Groups.Select(x => (object)x.Name).ToArray());
+            _breedingGroupFilter.Items.AddRange(_breedingData.Groups.Select(x => x.Name).ToArray());
             _breedingGroupFilter.SelectedIndex = Math.Max(0, _breedingGroupFilter.Items.IndexOf(group));
             _breedingLabList.BeginUpdate();
             try
@@ -660,7 +660,7 @@ public sealed partial class MainForm : Form
         var map = CurrentResourceMapName();
         _resourceRouteCombo.Items.Clear();
         _resourceRouteCombo.Items.AddRange(_resourceRoutes.Where(x => string.IsNullOrWhiteSpace(map) || x.MapName.Equals(map, StringComparison.OrdinalIgnoreCase))
-            .Select(x => (object)x.Name).ToArray());
+            .Select(x => x.Name).ToArray());
         if (_resourceRouteCombo.Items.Count > 0) _resourceRouteCombo.SelectedIndex = 0;
     }
 

@@ -87,7 +87,7 @@ public sealed partial class MainForm
         Width = 1180;
         Height = 760;
         _progressionGoal.Items.Add("自动/推荐             ");
-        _progressionGoal.Items.AddRange(GetProgressionGoals().Select(x => (object)x.Name).ToArray());
+        _progressionGoal.Items.AddRange(GetProgressionGoals().Select(x => x.Name).ToArray());
         _progressionGoal.SelectedIndex = 0;
         _breedingLabList.MultiSelect = true;
         _resourceMemoryList.MultiSelect = true;
@@ -198,7 +198,7 @@ public sealed partial class MainForm
     private static ComboBox Combo(params string[] items)
     {
         var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 };
-        combo.Items.AddRange(items.Cast<object>().ToArray());
+        combo.Items.AddRange(items);
         if (items.Length > 0) combo.SelectedIndex = 0;
         return combo;
     }
